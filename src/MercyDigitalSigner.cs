@@ -39,13 +39,13 @@ namespace QuaveNia.MathConverter
                     // Trích xuất Tổ chức (O), Đơn vị (OU), Địa phương/Tỉnh (L, ST) từ Subject
                     string org = "";
                     // This takes whichever of O or OU appears first in the Subject; a value
-                    // holding an escaped comma is cut at that comma.
-                    var orgMatch = Regex.Match(cert.Subject, @"(O|OU)\s*=\s*([^,]+)", RegexOptions.IgnoreCase);
-                    if (orgMatch.Success) org = orgMatch.Groups[2].Value.Trim();
+                    // holding a comma is written quoted and kept whole.
+                    var orgMatch = Regex.Match(cert.Subject, @"(O|OU)\s*=\s*(""[^""]*""|[^,]+)", RegexOptions.IgnoreCase);
+                    if (orgMatch.Success) org = orgMatch.Groups[2].Value.Trim().Trim('"');
 
                     string location = "";
-                    var locMatch = Regex.Match(cert.Subject, @"(L|ST)\s*=\s*([^,]+)", RegexOptions.IgnoreCase);
-                    if (locMatch.Success) location = locMatch.Groups[2].Value.Trim();
+                    var locMatch = Regex.Match(cert.Subject, @"(L|ST)\s*=\s*(""[^""]*""|[^,]+)", RegexOptions.IgnoreCase);
+                    if (locMatch.Success) location = locMatch.Groups[2].Value.Trim().Trim('"');
 
                     bool isToken = false;
                     
@@ -97,9 +97,7 @@ namespace QuaveNia.MathConverter
                         }
                     }
 
-                    // The cast truncates toward zero, so a certificate that expired a few hours
-                    // ago still shows 0 days and EXPIRING_SOON instead of EXPIRED.
-                    int days = (int)(cert.NotAfter - DateTime.Now).TotalDays;
+                    int days = (int)Math.Floor((cert.NotAfter - DateTime.Now).TotalDays);
                     string status = "VALID";
                     if (days < 0) status = "EXPIRED";
                     else if (days <= 30) status = "EXPIRING_SOON";
@@ -222,21 +220,35 @@ namespace QuaveNia.MathConverter
             if (string.IsNullOrEmpty(signer)) signer = "Nguyen Van A";
             if (string.IsNullOrEmpty(title)) title = "GIAM DOC";
             
-            // The xref offsets and startxref here are fixed literals, so any change to the text or
-            // to the inserted values moves the real object positions away from them. Parentheses
-            // are stripped from the inserted values so they cannot end a PDF string literal early.
-            string pdf = "%PDF-1.4\n1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n2 0 obj\n<< /Type /Pages /Kids [3 0 R] /Count 1 >>\nendobj\n3 0 obj\n<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>\nendobj\n5 0 obj\n<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold >>\nendobj\n4 0 obj\n<< /Length 380 >>\nstream\nBT\n/F1 15 Tf\n130 780 Td (CONG HOA XA HOI CHU NGHIA VIET NAM) Tj\n/F1 12 Tf\n0 -22 Td (Doc lap - Tu do - Hanh phuc) Tj\n/F1 13 Tf\n-80 -45 Td (" + comp.Replace("(", "").Replace(")", "") + ") Tj\n/F1 12 Tf\n0 -28 Td (VAN BAN XAC NHAN VA BAN HANH DIEN TU) Tj\n/F1 10 Tf\n0 -35 Td (Can cu Luat Giao dich dien tu va Nghi dinh 30/2020/ND-CP ve cong tac van thu.) Tj\n/F1 10 Tf\n0 -20 Td (Van ban nay da duoc kiem tra toan ven va chung thuc chu ky so dien tu hop phap.) Tj\n/F1 12 Tf\n180 -160 Td (" + title.Replace("(", "").Replace(")", "") + ") Tj\n/F1 12 Tf\n0 -50 Td (" + signer.Replace("(", "").Replace(")", "") + ") Tj\n/F1 9 Tf\n-40 -20 Td ([DA KY SO DIEN TU - CHUAN PAdES / NGHI DINH 30]) Tj\nET\nendstream\nendobj\nxref\n0 6\n0000000000 65535 f \n0000000009 00000 n \n0000000058 00000 n \n0000000115 00000 n \n0000000300 00000 n \n0000000235 00000 n \ntrailer\n<< /Size 6 /Root 1 0 R >>\nstartxref\n630\n%%EOF\n";
+            // Parentheses are stripped from the inserted values so they cannot end a PDF string
+            // literal early; the xref offsets, startxref and /Length are counted from the text.
+            string content = "BT\n/F1 15 Tf\n130 780 Td (CONG HOA XA HOI CHU NGHIA VIET NAM) Tj\n/F1 12 Tf\n0 -22 Td (Doc lap - Tu do - Hanh phuc) Tj\n/F1 13 Tf\n-80 -45 Td (" + comp.Replace("(", "").Replace(")", "") + ") Tj\n/F1 12 Tf\n0 -28 Td (VAN BAN XAC NHAN VA BAN HANH DIEN TU) Tj\n/F1 10 Tf\n0 -35 Td (Can cu Luat Giao dich dien tu va Nghi dinh 30/2020/ND-CP ve cong tac van thu.) Tj\n/F1 10 Tf\n0 -20 Td (Van ban nay da duoc kiem tra toan ven va chung thuc chu ky so dien tu hop phap.) Tj\n/F1 12 Tf\n180 -160 Td (" + title.Replace("(", "").Replace(")", "") + ") Tj\n/F1 12 Tf\n0 -50 Td (" + signer.Replace("(", "").Replace(")", "") + ") Tj\n/F1 9 Tf\n-40 -20 Td ([DA KY SO DIEN TU - CHUAN PAdES / NGHI DINH 30]) Tj\nET";
+            string pdf = "%PDF-1.4\n1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n2 0 obj\n<< /Type /Pages /Kids [3 0 R] /Count 1 >>\nendobj\n3 0 obj\n<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>\nendobj\n5 0 obj\n<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold >>\nendobj\n4 0 obj\n<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream\nendobj\n";
+            var xref = new StringBuilder("xref\n0 6\n0000000000 65535 f \n");
+            for (int n = 1; n <= 5; n++) xref.Append((pdf.IndexOf("\n" + n + " 0 obj\n", StringComparison.Ordinal) + 1).ToString("D10")).Append(" 00000 n \n");
+            pdf += xref + "trailer\n<< /Size 6 /Root 1 0 R >>\nstartxref\n" + pdf.Length + "\n%%EOF\n";
             return Encoding.ASCII.GetBytes(pdf);
         }
 
         private static byte[] SignPdfBytes(byte[] origPdf, X509Certificate2 cert, string reason, string company)
         {
+            // The update joins the original: its object takes the number the original trailer
+            // gives as /Size, and its trailer carries the original /Root and /Prev.
+            string orig = Encoding.GetEncoding(28591).GetString(origPdf);
+            int sx = orig.LastIndexOf("startxref", StringComparison.Ordinal);
+            string prev = Regex.Match(orig.Substring(sx + 9), @"\d+").Value;
+            string trailer = orig.Substring(0, sx);
+            int tr = trailer.LastIndexOf("trailer", StringComparison.Ordinal);
+            trailer = trailer.Substring(tr >= 0 ? tr : int.Parse(prev));
+            int objNum = int.Parse(Regex.Match(trailer, @"/Size\s+(\d+)").Groups[1].Value);
+            string root = Regex.Match(trailer, @"/Root\s+(\d+\s+\d+\s+R)").Groups[1].Value;
+
             using (var ms = new System.IO.MemoryStream())
             {
                 ms.Write(origPdf, 0, origPdf.Length);
-                // Offset where the signature object starts; the xref entry for object 10 and the
-                // ByteRange rewrite both count from here, so nothing may be written between these
-                // two points.
+                // Offset of the newline before the signature object; its xref entry is one byte
+                // on, and the ByteRange rewrite counts from here, so nothing may be written
+                // between these two points.
                 long objOffset = ms.Position;
 
                 // Room for 4096 signature bytes as hex, fixed before the offsets are taken because
@@ -244,7 +256,7 @@ namespace QuaveNia.MathConverter
                 int sigHexLen = 8192;
                 string placeholderContentsHex = new string('0', sigHexLen);
 
-                string objStr = "\n10 0 obj\n" +
+                string objStr = "\n" + objNum + " 0 obj\n" +
                     "<< /Type /Sig /Filter /Adobe.PPKLite /SubFilter /adbe.pkcs7.detached /M (D:" + DateTime.Now.ToString("yyyyMMddHHmmss+07'00'") +
                     ") /Name (" + (cert.GetNameInfo(X509NameType.SimpleName, false) ?? company) +
                     ") /Reason (" + (reason ?? "Xac nhan van ban dien tu Nghi dinh 30") + ") /Location (Ha Noi, Viet Nam) " +
@@ -263,8 +275,8 @@ namespace QuaveNia.MathConverter
 
                 string objSuffix = "> >>\nendobj\nxref\n" +
                     "0 1\n0000000000 65535 f \n" +
-                    "10 1\n" + objOffset.ToString("D10") + " 00000 n \n" +
-                    "trailer\n<< /Size 11 /Root 1 0 R >>\nstartxref\n" +
+                    objNum + " 1\n" + (objOffset + 1).ToString("D10") + " 00000 n \n" +
+                    "trailer\n<< /Size " + (objNum + 1) + " /Root " + root + " /Prev " + prev + " >>\nstartxref\n" +
                     (ms.Position + 12).ToString() + "\n%%EOF\n";
 
                 byte[] suffixBytes = Encoding.ASCII.GetBytes(objSuffix);

@@ -112,7 +112,7 @@ internal class MtefTmplNode : MtefNode {
         // 23 is in BigOp but is handled further down, so its slot 1 becomes a subscript without
         // upper-limit handling.
         if (MtefV5Parser.BigOp.ContainsKey(Selector) && Selector != 23) {
-            var bo = GetSlot(0); var bu = GetSlot(1); var bl = GetSlot(2);
+            var bo = GetSlot(0); var bu = GetSlot(2); var bl = GetSlot(1);
             string cmd = MtefV5Parser.BigOp[Selector];
             if (Selector == 15) {
                 // The low nibble of the variation picks the integral count; 2 and 3 give double
