@@ -119,7 +119,7 @@ namespace QuaveNia.MathConverter.Tests
                 string thumbprint = own.Certificate("/CN=Keyed", DateTime.Now.AddDays(-1), DateTime.Now.AddDays(100));
                 own.Run("--sign", request, output);
                 string res = File.ReadAllText(output);
-                Assert.Equal(thumbprint, Field(res, "thumbprint"));
+                Assert.Contains("\"thumbprint\":\"" + thumbprint, res);
                 string signed = Field(res, "signedFile");
                 Assert.Equal(Path.Combine(own.Home, "Desktop"), Path.GetDirectoryName(signed));
                 AssertSigned(own, signed);
