@@ -149,7 +149,7 @@ namespace QuaveNia.MathConverter
 
             public string ParseAll()
             {
-                return string.Concat(ParseSeq(0, "").ToArray());
+                return Join(0, "");
             }
 
             private void SkipSpace()
