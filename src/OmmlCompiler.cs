@@ -75,7 +75,7 @@ namespace QuaveNia.MathConverter
         };
 
         private static readonly HashSet<string> TextCommands = new HashSet<string> {
-            "text", "textrm", "textnormal", "mbox", "hbox", "textbf", "textit", "mathnormal",
+            "text", "textrm", "textnormal", "mbox", "hbox", "textbf", "textit",
         };
 
         private static readonly HashSet<string> Functions = new HashSet<string>(
