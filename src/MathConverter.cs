@@ -77,9 +77,14 @@ namespace QuaveNia.MathConverter
                         };
                         using (Process p = Process.Start(psi))
                         {
-                            // The wait is capped at 15 seconds. The result is checked only by
+                            // The wait is capped at 15 seconds; a converter still running then is
+                            // stopped and its partial output removed. The result is checked only by
                             // whether the output file exists.
-                            if (p != null) p.WaitForExit(15000);
+                            if (p != null && !p.WaitForExit(15000))
+                            {
+                                try { p.Kill(); p.WaitForExit(); } catch { }
+                                try { File.Delete(tempDocxStr); } catch { }
+                            }
                         }
                         if (File.Exists(tempDocxStr))
                         {
@@ -294,6 +299,11 @@ namespace QuaveNia.MathConverter
                                 Match rm = Regex.Match(data, @"<w:rPr>[\s\S]*?</w:rPr>");
                                 string rpr = rm.Success ? rm.Value : "";
                                 StringBuilder sb = new StringBuilder();
+                                // Other content of the run (tabs, breaks, further text) stays in runs
+                                // of its own before and after the converted text.
+                                string head = data.Substring(0, tm.Index), tail = data.Substring(tm.Index + tm.Length);
+                                if (rm.Success && rm.Index < tm.Index) head = head.Remove(rm.Index, rm.Length);
+                                if (head.Trim().Length > 0) sb.Append(@"<w:r>").Append(rpr).Append(head).Append(@"</w:r>");
                                 int last = 0;
                                 foreach (Match mm in LatexRegex.Matches(txt))
                                 {
@@ -330,6 +340,7 @@ namespace QuaveNia.MathConverter
                                     string plain = txt.Substring(last);
                                     sb.Append(@"<w:r>").Append(rpr).Append(@"<w:t xml:space=""preserve"">").Append(plain).Append(@"</w:t></w:r>");
                                 }
+                                if (tail.Trim().Length > 0) sb.Append(@"<w:r>").Append(rpr).Append(tail).Append(@"</w:r>");
                                 return sb.ToString();
                             });
 
@@ -360,8 +371,8 @@ namespace QuaveNia.MathConverter
                             outputPath = Path.Combine(targetDir, cleanName + "_DaSuaToan_" + DateTime.Now.ToString("HHmmss") + ext);
                             File.WriteAllBytes(outputPath, outMs.ToArray());
                         }
+                        res.OutputFile = outputPath;
                     }
-                    res.OutputFile = outputPath;
                     res.Success = true;
                 }
             }

@@ -158,10 +158,10 @@ namespace QuaveNia.MathConverter
                     }
                 }
 
-                // When the thumbprint is not found, the first certificate with a private key is
-                // used instead, so the signer may differ from the one requested; the response
-                // returns the thumbprint actually used.
-                if (cert == null)
+                // Only when no thumbprint is given, the first certificate with a private key is
+                // used; the response returns the thumbprint actually used. A thumbprint that is
+                // not in the store is an error.
+                if (cert == null && string.IsNullOrEmpty(thumbprint))
                 {
                     foreach (var c in store.Certificates)
                     {
@@ -232,8 +232,10 @@ namespace QuaveNia.MathConverter
 
         private static byte[] SignPdfBytes(byte[] origPdf, X509Certificate2 cert, string reason, string company)
         {
-            // The update joins the original: its object takes the number the original trailer
-            // gives as /Size, and its trailer carries the original /Root and /Prev.
+            // The update joins the original: its objects take the numbers from the one the
+            // original trailer gives as /Size, and its trailer carries the original /Root and
+            // /Prev. The catalog is written again with an /AcroForm whose signature field holds
+            // the signature.
             string orig = Encoding.GetEncoding(28591).GetString(origPdf);
             int sx = orig.LastIndexOf("startxref", StringComparison.Ordinal);
             string prev = Regex.Match(orig.Substring(sx + 9), @"\d+").Value;
@@ -242,6 +244,12 @@ namespace QuaveNia.MathConverter
             trailer = trailer.Substring(tr >= 0 ? tr : int.Parse(prev));
             int objNum = int.Parse(Regex.Match(trailer, @"/Size\s+(\d+)").Groups[1].Value);
             string root = Regex.Match(trailer, @"/Root\s+(\d+\s+\d+\s+R)").Groups[1].Value;
+            string[] rootId = Regex.Split(root, @"\s+");
+            MatchCollection catalogs = Regex.Matches(orig, @"(?<!\d)" + rootId[0] + @"\s+" + rootId[1] + @"\s+obj\s*([\s\S]*?)>>\s*endobj");
+            if (catalogs.Count == 0) throw new InvalidOperationException("Không tìm thấy Catalog của file PDF");
+            string catalog = catalogs[catalogs.Count - 1].Groups[1].Value;
+            catalog = catalog.Contains("/AcroForm") ? Regex.Replace(catalog, @"/Fields\s*\[", "/Fields [" + (objNum + 1) + " 0 R ")
+                : catalog + "/AcroForm << /Fields [" + (objNum + 1) + " 0 R] /SigFlags 3 >> ";
 
             using (var ms = new System.IO.MemoryStream())
             {
@@ -273,13 +281,20 @@ namespace QuaveNia.MathConverter
                 ms.Write(hexPlaceholder, 0, hexPlaceholder.Length);
                 long hexEnd = ms.Position;
 
-                string objSuffix = "> >>\nendobj\nxref\n" +
+                string objSuffix = "> >>\nendobj\n";
+                long fieldOffset = ms.Position + objSuffix.Length;
+                objSuffix += (objNum + 1) + " 0 obj\n<< /Type /Annot /Subtype /Widget /FT /Sig /T (Signature" + objNum + ") /V " + objNum + " 0 R /F 132 /Rect [0 0 0 0] >>\nendobj\n";
+                long catalogOffset = ms.Position + objSuffix.Length;
+                objSuffix += rootId[0] + " " + rootId[1] + " obj\n" + catalog + ">>\nendobj\n";
+                long xrefOffset = ms.Position + objSuffix.Length;
+                objSuffix += "xref\n" +
                     "0 1\n0000000000 65535 f \n" +
-                    objNum + " 1\n" + (objOffset + 1).ToString("D10") + " 00000 n \n" +
-                    "trailer\n<< /Size " + (objNum + 1) + " /Root " + root + " /Prev " + prev + " >>\nstartxref\n" +
-                    (ms.Position + 12).ToString() + "\n%%EOF\n";
+                    objNum + " 2\n" + (objOffset + 1).ToString("D10") + " 00000 n \n" + fieldOffset.ToString("D10") + " 00000 n \n" +
+                    rootId[0] + " 1\n" + catalogOffset.ToString("D10") + " " + int.Parse(rootId[1]).ToString("D5") + " n \n" +
+                    "trailer\n<< /Size " + (objNum + 2) + " /Root " + root + " /Prev " + prev + " >>\nstartxref\n" +
+                    xrefOffset + "\n%%EOF\n";
 
-                byte[] suffixBytes = Encoding.ASCII.GetBytes(objSuffix);
+                byte[] suffixBytes = Encoding.GetEncoding(28591).GetBytes(objSuffix);
                 ms.Write(suffixBytes, 0, suffixBytes.Length);
 
                 long eof = ms.Length;
@@ -321,8 +336,8 @@ namespace QuaveNia.MathConverter
                 foreach (byte b in signature) sigHex.Append(b.ToString("X2"));
 
                 // The hex must fill the reserved 8192 characters exactly so no offset moves; an
-                // encoded signature longer than 4096 bytes would write past the slot into the
-                // suffix.
+                // encoded signature longer than 4096 bytes does not fit and is an error.
+                if (sigHex.Length > sigHexLen) throw new InvalidOperationException("Chữ ký số dài hơn " + sigHexLen / 2 + " byte, không vừa chỗ dành sẵn trong PDF");
                 string paddedSig = sigHex.ToString().PadRight(sigHexLen, '0');
                 byte[] sigBytes = Encoding.ASCII.GetBytes(paddedSig);
 

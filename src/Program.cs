@@ -278,12 +278,22 @@ namespace QuaveNia.MathConverter
                             }
 
                             int contentLength = 0;
+                            string origin = null, fetchSite = null;
                             foreach (var line in lines)
                             {
                                 if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
                                 {
                                     int.TryParse(line.Substring(15).Trim(), out contentLength);
                                 }
+                                else if (line.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase)) origin = line.Substring(7).Trim();
+                                else if (line.StartsWith("Sec-Fetch-Site:", StringComparison.OrdinalIgnoreCase)) fetchSite = line.Substring(15).Trim();
+                            }
+
+                            // Chỉ phục vụ plug-in (trang file cục bộ, Origin null) và chương trình ngoài trình duyệt; trang web khác bị từ chối
+                            if (origin != null ? origin != "null" : fetchSite != null && fetchSite != "none" && fetchSite != "same-origin")
+                            {
+                                SendJson(stream, "{\"success\":false,\"error\":\"Forbidden\"}", 403);
+                                return;
                             }
 
                             byte[] bodyBytes = new byte[0];
@@ -653,7 +663,7 @@ namespace QuaveNia.MathConverter
                                 lnkName = Path.GetFileNameWithoutExtension(lnkName);
                             }
                             string normalizedLnk = lnkName.Replace(" ", "").Replace("_", "").Replace("-", "").Replace(":", "").ToLowerInvariant();
-                            if (normalizedLnk == normalizedTabTitle || normalizedLnk.Contains(normalizedTabTitle) || normalizedTabTitle.Contains(normalizedLnk))
+                            if (normalizedLnk == normalizedTabTitle || normalizedLnk.Contains(normalizedTabTitle))
                             {
                                 string resolved = ResolveShortcutTarget(lnk.FullName);
                                 if (!string.IsNullOrEmpty(resolved) && File.Exists(resolved) &&
@@ -703,7 +713,7 @@ namespace QuaveNia.MathConverter
                             if (fname.IndexOf("_DaSuaToan", StringComparison.OrdinalIgnoreCase) >= 0) continue;
 
                             string normFile = Path.GetFileNameWithoutExtension(fname).Replace(" ", "").Replace("_", "").Replace("-", "").Replace(":", "").ToLowerInvariant();
-                            if (normFile == normalizedTarget || normFile.Contains(normalizedTarget) || normalizedTarget.Contains(normFile))
+                            if (normFile == normalizedTarget || normFile.Contains(normalizedTarget))
                             {
                                 return f;
                             }
@@ -777,11 +787,11 @@ namespace QuaveNia.MathConverter
 
         private static void SendHttpResponse(NetworkStream stream, int status, string contentType, byte[] body)
         {
-            string statusText = status == 200 ? "OK" : (status == 204 ? "No Content" : "Not Found");
+            string statusText = status == 200 ? "OK" : (status == 204 ? "No Content" : (status == 403 ? "Forbidden" : "Not Found"));
             var sb = new StringBuilder();
             sb.Append("HTTP/1.1 ").Append(status).Append(' ').Append(statusText).Append("\r\n");
             sb.Append("Content-Type: ").Append(contentType).Append("\r\n");
-            sb.Append("Access-Control-Allow-Origin: *\r\n");
+            sb.Append("Access-Control-Allow-Origin: null\r\n");
             sb.Append("Access-Control-Allow-Methods: GET, POST, OPTIONS\r\n");
             sb.Append("Access-Control-Allow-Headers: *\r\n");
             sb.Append("Access-Control-Allow-Private-Network: true\r\n");

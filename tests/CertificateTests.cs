@@ -30,11 +30,12 @@ namespace QuaveNia.MathConverter.Tests
             return Regex.Match(json, "\\{[^{}]*\"name\":\"" + name + "\"[^{}]*\\}").Value;
         }
 
-        /// <summary>qpdf finds no fault, every page renders, and the CMS verifies over the ByteRange.</summary>
+        /// <summary>qpdf finds no fault, every page renders, a reader sees the signature field, and the CMS verifies over the ByteRange.</summary>
         private static void AssertSigned(Service svc, string pdf)
         {
             Assert.Equal(svc.Shell("pdfinfo '" + pdf + "' | sed -n 's/^Pages: *//p'"),
                          svc.Shell("qpdf --check '" + pdf + "' >/dev/null && pdftoppm -r 10 -png '" + pdf + "' '" + pdf + "_page' && ls '" + pdf + "'_page*.png | wc -l"));
+            Assert.Contains("Signature is Valid", svc.Shell("pdfsig '" + pdf + "'"));
             byte[] data = File.ReadAllBytes(pdf);
             Match range = Regex.Matches(Encoding.ASCII.GetString(data), @"/ByteRange \[\s*(\d+)\s+(\d+)\s+(\d+)\s+(\d+)")[0];
             int len1 = int.Parse(range.Groups[2].Value), start2 = int.Parse(range.Groups[3].Value), len2 = int.Parse(range.Groups[4].Value);
@@ -111,7 +112,7 @@ namespace QuaveNia.MathConverter.Tests
             using (var own = Service.CommandLine())
             {
                 string request = Path.Combine(own.Home, "sign.json"), output = Path.Combine(own.Home, "signed.json");
-                File.WriteAllText(request, "{\"thumbprint\":\"UNKNOWN\",\"company\":\"Cong ty (ACME)\",\"signer\":\"Tran B\",\"title\":\"GIAM DOC\",\"reason\":\"Duyet\"}");
+                File.WriteAllText(request, "{\"thumbprint\":\"\",\"company\":\"Cong ty (ACME)\",\"signer\":\"Tran B\",\"title\":\"GIAM DOC\",\"reason\":\"Duyet\"}");
                 own.Certificate("/CN=Keyless", DateTime.Now.AddDays(-1), DateTime.Now.AddDays(100), false);
                 own.Run("--sign", request, output);
                 Assert.Contains("Không tìm thấy Chứng thư số", File.ReadAllText(output));
@@ -123,6 +124,15 @@ namespace QuaveNia.MathConverter.Tests
                 string signed = Field(res, "signedFile");
                 Assert.Equal(Path.Combine(own.Home, "Desktop"), Path.GetDirectoryName(signed));
                 AssertSigned(own, signed);
+
+                // A thumbprint not in the store, and a signature too long for its slot, are errors.
+                File.WriteAllText(request, "{\"thumbprint\":\"" + thumbprint + "0\"}");
+                own.Run("--sign", request, output);
+                Assert.Contains("Không tìm thấy Chứng thư số", File.ReadAllText(output));
+                string big = own.Certificate("/CN=Big" + string.Concat(Enumerable.Repeat("/OU=" + new string('x', 60), 70)), DateTime.Now.AddDays(-1), DateTime.Now.AddDays(100));
+                File.WriteAllText(request, "{\"thumbprint\":\"" + big + "\"}");
+                own.Run("--sign", request, output);
+                Assert.Contains("4096 byte", File.ReadAllText(output));
             }
         }
     }

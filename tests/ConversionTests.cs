@@ -49,7 +49,7 @@ namespace QuaveNia.MathConverter.Tests
             byte[] sum = Line(Tmpl(16, Line(Char('x')), Line(Char('i'), Char('='), Char('0')), Line(Char('n')), Char('∑')));
             string rels = "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId9\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/oleObject\" Target=\"embeddings/oleObject1.bin\"/></Relationships>";
             Service.Docx(doc,
-                new[] { "<w:r><w:object><o:OLEObject Type=\"Embed\" ProgID=\"Equation.DSMT4\" ShapeID=\"_x0000_i1025\" ObjectID=\"_1\" r:id=\"rId9\"/></w:object></w:r>", "Area $x^2$ and \\(a &lt; b\\) end" },
+                new[] { "<w:r><w:object><o:OLEObject Type=\"Embed\" ProgID=\"Equation.DSMT4\" ShapeID=\"_x0000_i1025\" ObjectID=\"_1\" r:id=\"rId9\"/></w:object></w:r>", "Area $x^2$ and \\(a &lt; b\\) end", "<w:r><w:tab/><w:t>Then $y$</w:t><w:br/><w:t>kept</w:t></w:r>" },
                 Tuple.Create("word/_rels/document.xml.rels", Encoding.UTF8.GetBytes(rels)),
                 Tuple.Create("word/embeddings/oleObject1.bin", OleObject(sum)));
 
@@ -57,7 +57,7 @@ namespace QuaveNia.MathConverter.Tests
 
             Assert.True(res.Success, res.Error);
             Assert.Equal(1, res.MathtypeCount);
-            Assert.Equal(2, res.LatexCount);
+            Assert.Equal(3, res.LatexCount);
             Assert.Equal(Path.Combine(dir, "Mixed_DaSuaToan.docx"), res.OutputFile);
             var xml = new XmlDocument();
             xml.LoadXml(Service.DocumentXml(res.OutputFile));
@@ -69,10 +69,11 @@ namespace QuaveNia.MathConverter.Tests
             Assert.Equal("i=0", nary["m:sub"].InnerText);
             Assert.Equal("n", nary["m:sup"].InnerText);
             Assert.Equal("x", nary["m:e"].InnerText);
-            Assert.Equal(3, xml.SelectNodes("//m:oMath", ns).Count);
+            Assert.Equal(4, xml.SelectNodes("//m:oMath", ns).Count);
             Assert.Equal("a<b", xml.SelectNodes("//m:oMath", ns)[2].InnerText);
             string text = string.Concat(xml.SelectNodes("//w:t", ns).Cast<XmlNode>().Select(t => t.InnerText));
-            Assert.Equal("Area  and  end", text);
+            Assert.Equal("Area  and  endThen kept", text);
+            Assert.Equal(2, xml.SelectNodes("//w:tab | //w:br", ns).Count);
         }
 
         [Fact]

@@ -95,10 +95,12 @@ namespace QuaveNia.MathConverter.Tests
                 Repo, subject, from.ToUniversalTime(), to.ToUniversalTime(), withKey ? "" : "nokey"));
         }
 
-        public string Http(string method, string path, byte[] body, out int status)
+        /// <summary>Sends a request with the headers given as name, value pairs.</summary>
+        public string Http(string method, string path, byte[] body, out int status, params string[] headers)
         {
             var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:43888" + path);
             req.Method = method;
+            for (int k = 0; k + 1 < headers.Length; k += 2) req.Headers[headers[k]] = headers[k + 1];
             req.Timeout = 120000;
             if (body != null)
             {

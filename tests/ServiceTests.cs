@@ -34,6 +34,13 @@ namespace QuaveNia.MathConverter.Tests
             Assert.Equal(204, status);
             Assert.Contains("Not found", _svc.Http("GET", "/no_such_path", null, out status));
             Assert.Equal(404, status);
+
+            // The plug-in's local page sends Origin null; a web page's request is refused.
+            Assert.Contains("\"status\":\"ok\"", _svc.Http("GET", "/ping", null, out status, "Origin", "null"));
+            Assert.Contains("Forbidden", _svc.Http("GET", "/ping", null, out status, "Origin", "https://example.org"));
+            Assert.Equal(403, status);
+            _svc.Http("GET", "/ping", null, out status, "Sec-Fetch-Site", "cross-site");
+            Assert.Equal(403, status);
         }
 
         [Fact]
@@ -80,6 +87,12 @@ namespace QuaveNia.MathConverter.Tests
             Doc("Downloads", "Bai tap chuong 3.docx");
             string res = _svc.Get("/convert?open=false&title=" + E("Bai tap chuong 3.docx - ONLYOFFICE"));
             Assert.Contains(E(Path.Combine(_svc.Downloads, "Bai tap chuong 3_DaSuaToan.docx")), E(res));
+
+            // A document whose short name stands inside the title is not taken for it.
+            Doc("Downloads", "Chuong.docx");
+            Doc("Desktop", "Bai tap chuong 5.docx");
+            res = _svc.Get("/convert?open=false&title=" + E("Bai tap chuong 5.docx - ONLYOFFICE"));
+            Assert.Contains(E(Path.Combine(_svc.Home, "Desktop", "Bai tap chuong 5_DaSuaToan.docx")), E(res));
         }
 
         [Fact]
