@@ -213,16 +213,16 @@ namespace QuaveNia.MathConverter
             }
         }
 
-        private static byte[] CreateDocumentPdf(string comp, string signer, string title, string reason)
+        private static byte[] CreateDocumentPdf(string company, string signer, string title, string reason)
         {
             // Empty values fall back to sample text so the generated page never has blank lines.
-            if (string.IsNullOrEmpty(comp)) comp = "DEMO COMPANY";
+            if (string.IsNullOrEmpty(company)) company = "DEMO COMPANY";
             if (string.IsNullOrEmpty(signer)) signer = "Nguyen Van A";
             if (string.IsNullOrEmpty(title)) title = "GIAM DOC";
             
             // Parentheses are stripped from the inserted values so they cannot end a PDF string
             // literal early; the xref offsets, startxref and /Length are counted from the text.
-            string content = "BT\n/F1 15 Tf\n130 780 Td (CONG HOA XA HOI CHU NGHIA VIET NAM) Tj\n/F1 12 Tf\n0 -22 Td (Doc lap - Tu do - Hanh phuc) Tj\n/F1 13 Tf\n-80 -45 Td (" + comp.Replace("(", "").Replace(")", "") + ") Tj\n/F1 12 Tf\n0 -28 Td (VAN BAN XAC NHAN VA BAN HANH DIEN TU) Tj\n/F1 10 Tf\n0 -35 Td (Can cu Luat Giao dich dien tu va Nghi dinh 30/2020/ND-CP ve cong tac van thu.) Tj\n/F1 10 Tf\n0 -20 Td (Van ban nay da duoc kiem tra toan ven va chung thuc chu ky so dien tu hop phap.) Tj\n/F1 12 Tf\n180 -160 Td (" + title.Replace("(", "").Replace(")", "") + ") Tj\n/F1 12 Tf\n0 -50 Td (" + signer.Replace("(", "").Replace(")", "") + ") Tj\n/F1 9 Tf\n-40 -20 Td ([DA KY SO DIEN TU - CHUAN PAdES / NGHI DINH 30]) Tj\nET";
+            string content = "BT\n/F1 15 Tf\n130 780 Td (CONG HOA XA HOI CHU NGHIA VIET NAM) Tj\n/F1 12 Tf\n0 -22 Td (Doc lap - Tu do - Hanh phuc) Tj\n/F1 13 Tf\n-80 -45 Td (" + company.Replace("(", "").Replace(")", "") + ") Tj\n/F1 12 Tf\n0 -28 Td (VAN BAN XAC NHAN VA BAN HANH DIEN TU) Tj\n/F1 10 Tf\n0 -35 Td (Can cu Luat Giao dich dien tu va Nghi dinh 30/2020/ND-CP ve cong tac van thu.) Tj\n/F1 10 Tf\n0 -20 Td (Van ban nay da duoc kiem tra toan ven va chung thuc chu ky so dien tu hop phap.) Tj\n/F1 12 Tf\n180 -160 Td (" + title.Replace("(", "").Replace(")", "") + ") Tj\n/F1 12 Tf\n0 -50 Td (" + signer.Replace("(", "").Replace(")", "") + ") Tj\n/F1 9 Tf\n-40 -20 Td ([DA KY SO DIEN TU - CHUAN PAdES / NGHI DINH 30]) Tj\nET";
             string pdf = "%PDF-1.4\n1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n2 0 obj\n<< /Type /Pages /Kids [3 0 R] /Count 1 >>\nendobj\n3 0 obj\n<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>\nendobj\n5 0 obj\n<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold >>\nendobj\n4 0 obj\n<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream\nendobj\n";
             var xref = new StringBuilder("xref\n0 6\n0000000000 65535 f \n");
             for (int n = 1; n <= 5; n++) xref.Append((pdf.IndexOf("\n" + n + " 0 obj\n", StringComparison.Ordinal) + 1).ToString("D10")).Append(" 00000 n \n");

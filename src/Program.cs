@@ -80,15 +80,15 @@ namespace QuaveNia.MathConverter
                     if (File.Exists(inputJson))
                     {
                         string jsonText = File.ReadAllText(inputJson, Encoding.UTF8);
-                        string thumb = ExtractJsonField(jsonText, "thumbprint");
-                        string comp = ExtractJsonField(jsonText, "company");
-                        string signr = ExtractJsonField(jsonText, "signer");
-                        string ttl = ExtractJsonField(jsonText, "title");
-                        string rsn = ExtractJsonField(jsonText, "reason");
-                        string stamp = ExtractJsonField(jsonText, "stampImage");
-                        string trgt = ExtractJsonField(jsonText, "targetFile");
+                        string thumbprint = ExtractJsonField(jsonText, "thumbprint");
+                        string company = ExtractJsonField(jsonText, "company");
+                        string signer = ExtractJsonField(jsonText, "signer");
+                        string title = ExtractJsonField(jsonText, "title");
+                        string reason = ExtractJsonField(jsonText, "reason");
+                        string stampImage = ExtractJsonField(jsonText, "stampImage");
+                        string targetFile = ExtractJsonField(jsonText, "targetFile");
 
-                        string resJson = MercyDigitalSigner.SignPdfDocument(thumb, comp, signr, ttl, rsn, stamp, trgt);
+                        string resJson = MercyDigitalSigner.SignPdfDocument(thumbprint, company, signer, title, reason, stampImage, targetFile);
 
                         string targetOut = args.Length > 2 ? args[2].Trim(new char[] { '"', ' ' }) : Path.Combine(Path.GetTempPath(), "mercy_sign_res.json");
                         File.WriteAllText(targetOut, resJson, new UTF8Encoding(false));
@@ -543,12 +543,12 @@ namespace QuaveNia.MathConverter
             else if (path.Equals("/api/sign_pdf", StringComparison.OrdinalIgnoreCase))
             {
                 string jsonText = Encoding.UTF8.GetString(bodyBytes);
-                string thumb = ExtractJsonField(jsonText, "thumbprint");
-                string comp = ExtractJsonField(jsonText, "company");
-                string signr = ExtractJsonField(jsonText, "signer");
-                string ttl = ExtractJsonField(jsonText, "title");
-                string rsn = ExtractJsonField(jsonText, "reason");
-                string stamp = ExtractJsonField(jsonText, "stampImage");
+                string thumbprint = ExtractJsonField(jsonText, "thumbprint");
+                string company = ExtractJsonField(jsonText, "company");
+                string signer = ExtractJsonField(jsonText, "signer");
+                string title = ExtractJsonField(jsonText, "title");
+                string reason = ExtractJsonField(jsonText, "reason");
+                string stampImage = ExtractJsonField(jsonText, "stampImage");
                 
                 string targetFile = "";
                 string jsonPath = ExtractJsonField(jsonText, "filePath");
@@ -563,7 +563,7 @@ namespace QuaveNia.MathConverter
                     targetFile = _lastReportedFile;
                 }
 
-                string resJson = MercyDigitalSigner.SignPdfDocument(thumb, comp, signr, ttl, rsn, stamp, targetFile);
+                string resJson = MercyDigitalSigner.SignPdfDocument(thumbprint, company, signer, title, reason, stampImage, targetFile);
                 SendJson(stream, resJson);
             }
             else if (path.Equals("/api/open_file", StringComparison.OrdinalIgnoreCase))
