@@ -406,9 +406,9 @@ namespace QuaveNia.MathConverter
             // Offset 0 of the Equation Native stream holds the header length. Any value below 28
             // or past the end falls back to 28, so the type byte read next always lies inside the
             // stream.
-            int base0 = BitConverter.ToUInt16(stream, 0);
-            if (base0 < 28 || base0 >= stream.Length) base0 = 28;
-            int type = stream[base0];
+            int headerLength = BitConverter.ToUInt16(stream, 0);
+            if (headerLength < 28 || headerLength >= stream.Length) headerLength = 28;
+            int type = stream[headerLength];
             // Only type 5 is handled. Every other type, and any stream shorter than 34 bytes,
             // gives null, and the caller then leaves that object in place.
             if (type == 5)
@@ -416,7 +416,7 @@ namespace QuaveNia.MathConverter
                 // Skips the five bytes after the header start, then scans a zero-terminated
                 // string. The MTEF data starts two bytes after that terminator. If fewer than
                 // three bytes remain from the terminator on, nothing is returned.
-                int pos = base0 + 5;
+                int pos = headerLength + 5;
                 while (pos < stream.Length && stream[pos] != 0) pos++;
                 if (pos + 2 >= stream.Length) return null;
                 int mtefStart = pos + 2;
@@ -500,8 +500,8 @@ namespace QuaveNia.MathConverter
             if (targetSize < minSz)
             {
                 if (miniStreamStart == FREESECT) return null;
-                byte[] miniFatData = ReadChain(data, miniStreamStart, ssz, fat);
-                uint resultSize = Math.Min(targetSize, (uint)miniFatData.Length);
+                byte[] miniStreamData = ReadChain(data, miniStreamStart, ssz, fat);
+                uint resultSize = Math.Min(targetSize, (uint)miniStreamData.Length);
                 byte[] result = new byte[resultSize];
                 int outPos = 0;
                 uint secId = targetStart;
@@ -511,11 +511,11 @@ namespace QuaveNia.MathConverter
                 while (outPos < resultSize && secId < FREESECT && guard-- > 0)
                 {
                     long off = (long)secId * msz;
-                    if (off >= miniFatData.Length) break;
-                    int chunk = (int)Math.Min(msz, Math.Min(resultSize - outPos, miniFatData.Length - off));
-                    Array.Copy(miniFatData, off, result, outPos, chunk);
+                    if (off >= miniStreamData.Length) break;
+                    int chunk = (int)Math.Min(msz, Math.Min(resultSize - outPos, miniStreamData.Length - off));
+                    Array.Copy(miniStreamData, off, result, outPos, chunk);
                     outPos += chunk;
-                    secId = secId < mfat.Length ? mfat[secId] : 0xFFFFFFF0;
+                    secId = secId < mfat.Length ? mfat[secId] : FREESECT;
                 }
                 return result;
             }
@@ -554,7 +554,7 @@ namespace QuaveNia.MathConverter
                 {
                     byte[] part = GetSector(data, sec, ssz);
                     ms.Write(part, 0, part.Length);
-                    sec = sec < fat.Count ? fat[(int)sec] : 0xFFFFFFF0;
+                    sec = sec < fat.Count ? fat[(int)sec] : FREESECT;
                 }
                 return ms.ToArray();
             }
