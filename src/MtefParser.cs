@@ -293,14 +293,14 @@ internal class MtefV5Parser {
         byte v = U8();
         // A byte of 255 escapes to a 16-bit value biased by 32768; any other byte is biased by
         // 128. So 130 gives 2, 0 gives -128, and 255 followed by 00 80 gives 0.
-        return v == 255 ? U16() - 32768 : (int)v - 128;
+        return v == 255 ? U16() - 32768 : v - 128;
     }
 
     private int UnsignedInt() {
         byte v = U8();
         // Same 255 escape as SignedInt but unbiased, so sizes of 255 and above need the three-byte
         // form.
-        return v == 255 ? U16() : (int)v;
+        return v == 255 ? U16() : v;
     }
 
     // Nudge(): two consecutive 0x80 bytes mark the long form, which takes
