@@ -187,8 +187,7 @@ namespace QuaveNia.MathConverter
                                             {
                                                 latex = latex.Substring(0, latex.Length - 8) + "\\right.";
                                             }
-                                            string omml = OmmlCompiler.LatexToOmml(latex);
-                                            embeddingOmml[entry.FullName.Replace('\\', '/')] = omml;
+                                            embeddingOmml[entry.FullName.Replace('\\', '/')] = OmmlCompiler.LatexToOmml(latex);
                                         }
                                     }
                                 }

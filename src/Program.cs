@@ -253,8 +253,7 @@ namespace QuaveNia.MathConverter
                                 memStream.Write(buffer, 0, read);
                                 totalRead += read;
                                 
-                                byte[] currentData = memStream.ToArray();
-                                headerEnd = FindHeaderEnd(currentData);
+                                headerEnd = FindHeaderEnd(memStream.ToArray());
                             }
 
                             byte[] req = memStream.ToArray();
@@ -537,8 +536,7 @@ namespace QuaveNia.MathConverter
             }
             else if (path.Equals("/api/certificates", StringComparison.OrdinalIgnoreCase))
             {
-                string certJson = MercyDigitalSigner.GetCertificatesJson();
-                SendJson(stream, certJson);
+                SendJson(stream, MercyDigitalSigner.GetCertificatesJson());
             }
             else if (path.Equals("/api/sign_pdf", StringComparison.OrdinalIgnoreCase))
             {
@@ -563,8 +561,7 @@ namespace QuaveNia.MathConverter
                     targetFile = _lastReportedFile;
                 }
 
-                string resJson = MercyDigitalSigner.SignPdfDocument(thumbprint, company, signer, title, reason, stampImage, targetFile);
-                SendJson(stream, resJson);
+                SendJson(stream, MercyDigitalSigner.SignPdfDocument(thumbprint, company, signer, title, reason, stampImage, targetFile));
             }
             else if (path.Equals("/api/open_file", StringComparison.OrdinalIgnoreCase))
             {
@@ -781,8 +778,7 @@ namespace QuaveNia.MathConverter
 
         private static void SendJson(NetworkStream stream, string json, int status = 200)
         {
-            byte[] bodyBytes = Encoding.UTF8.GetBytes(json);
-            SendHttpResponse(stream, status, "application/json; charset=utf-8", bodyBytes);
+            SendHttpResponse(stream, status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(json));
         }
 
         private static void SendHttpResponse(NetworkStream stream, int status, string contentType, byte[] body)
