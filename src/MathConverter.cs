@@ -567,12 +567,12 @@ namespace QuaveNia.MathConverter
 
     internal class MtefTextNode : MtefNode
     {
-        public string S;
+        public string Text;
         public int Typeface;
         public List<int> Embell;
         public int? MtCode;
         public MtefTextNode(string s, int tf, List<int> embell, int? mtcode)
-        { S = s; Typeface = tf; Embell = embell ?? new List<int>(); MtCode = mtcode; }
+        { Text = s; Typeface = tf; Embell = embell ?? new List<int>(); MtCode = mtcode; }
         public override string ToLatex()
         {
             string text;
@@ -583,7 +583,7 @@ namespace QuaveNia.MathConverter
             else
             {
                 StringBuilder sb = new StringBuilder();
-                foreach (char c in S)
+                foreach (char c in Text)
                 {
                     string s;
                     if (MtefV5Parser.LatexSpecial.TryGetValue(c, out s)) sb.Append(s);
